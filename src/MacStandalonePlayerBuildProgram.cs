@@ -1,8 +1,6 @@
 using Bee.Core;
 using Bee.NativeProgramSupport;
 using Bee.Toolchain.Xcode;
-using MacStandalonePlayerBuildProgram.Data;
-using MacOSCodeSigning;
 using NiceIO;
 using PlayerBuildProgramLibrary;
 using PlayerBuildProgramLibrary.Data;
@@ -13,11 +11,10 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.XPath;
 using System.Xml.Linq;
-using Unity.IL2CPP.Api;
 using Unity.IL2CPP.Bee.BuildLogic;
 using Unity.IL2CPP.Bee.BuildLogic.MacOSX;
-using UnityEditor;
 using UnityEditor.iOS.Xcode;
+using UnityEditor.iOS.Xcode.Custom;
 using UnityEditor.OSXStandalone.CodeSigning;
 
 #pragma warning disable 618 // "NPath is obsolete"
@@ -305,7 +302,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
                     dSYMFile));
         }
 
-        outputs.Add(MacOSCodeSignDylibCopy.Setup(unsignedExecutable, destinationExecutable, preserveExistingSignature:true));
+        outputs.Add(MacOSCodeSignDylibCopy.Setup(unsignedExecutable, destinationExecutable, SignFlags.PreserveExistingSignature));
         return outputs;
     }
 

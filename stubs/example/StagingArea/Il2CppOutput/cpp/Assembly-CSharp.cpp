@@ -1,0 +1,2 @@
+// Placeholder for the C++ that il2cpp generates.
+void Assembly_CSharp() {}

@@ -1,0 +1,1 @@
+/* Placeholder for a third-party source of the il2cpp runtime. */

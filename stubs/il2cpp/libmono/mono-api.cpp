@@ -1,0 +1,1 @@
+// Placeholder for a source of the il2cpp mono support.
