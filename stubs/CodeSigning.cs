@@ -35,7 +35,7 @@ namespace UnityEditor.OSXStandalone.CodeSigning
 
     public static class HashUtils
     {
-        internal static Dictionary<string, string> s_Digests = new Dictionary<string, string>();
+        static Dictionary<string, string> s_Digests = new Dictionary<string, string>();
 
         public static void LoadCache(NPath file) => s_Digests = JsonSerializer.Deserialize<Dictionary<string, string>>(file.ReadAllText());
 
