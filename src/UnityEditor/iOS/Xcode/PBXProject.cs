@@ -38,7 +38,8 @@ namespace UnityEditor.iOS.Xcode
 
         public string WriteToString() => "// !$*UTF8*$!\n" + m_Root.ToASCIIPropertyList();
 
-        internal NSDictionary Object(string guid) => (NSDictionary)((NSDictionary)m_Root["objects"])[guid];
+        NSDictionary Objects => (NSDictionary)m_Root["objects"];
+        internal NSDictionary Object(string guid) => (NSDictionary)Objects[guid];
         internal NSDictionary Project => Object(m_Root["rootObject"].ToString());
 
         internal static string Value(NSDictionary obj, string key) => obj.TryGetValue(key, out var value) ? value.ToString() : null;
@@ -64,12 +65,12 @@ namespace UnityEditor.iOS.Xcode
             var obj = new NSDictionary { { "isa", isa } };
             foreach (var (key, value) in properties.Where(p => p.value != null))
                 obj.Add(key, value);
-            ((NSDictionary)m_Root["objects"]).Add(guid, obj);
+            Objects.Add(guid, obj);
             return guid;
         }
 
         public string TargetGuidByName(string name) =>
-            ((NSDictionary)m_Root["objects"]).FirstOrDefault(o => Value((NSDictionary)o.Value, "isa") == "PBXNativeTarget" && Value((NSDictionary)o.Value, "name") == name).Key;
+            Objects.FirstOrDefault(o => Value((NSDictionary)o.Value, "isa") == "PBXNativeTarget" && Value((NSDictionary)o.Value, "name") == name).Key;
 
         public string GetTargetProductFileRef(string targetGuid) => Value(Object(targetGuid), "productReference");
 
