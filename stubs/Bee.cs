@@ -62,7 +62,9 @@ namespace Bee.Core
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 });
-                var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                // Both streams are read at once, so a tool that fills one is not left waiting.
+                var errors = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd() + errors.Result;
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                     throw new Exception($"{executableStringOrNPath} exited with code {process.ExitCode}: {output}");

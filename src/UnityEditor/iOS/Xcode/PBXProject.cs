@@ -69,6 +69,8 @@ namespace UnityEditor.iOS.Xcode
             return guid;
         }
 
+        string AddGroup(string name) => AddObject("PBXGroup", ("children", new NSArray()), ("name", name), ("sourceTree", "<group>"));
+
         public string TargetGuidByName(string name) =>
             Objects.FirstOrDefault(o => Value((NSDictionary)o.Value, "isa") == "PBXNativeTarget" && Value((NSDictionary)o.Value, "name") == name).Key;
 
@@ -109,7 +111,7 @@ namespace UnityEditor.iOS.Xcode
                 var child = Guids(group, "children").FirstOrDefault(c => Value(Object(c), "isa") == "PBXGroup" && (Value(Object(c), "name") ?? Value(Object(c), "path")) == folder);
                 if (child == null)
                 {
-                    child = AddObject("PBXGroup", ("children", new NSArray()), ("name", folder), ("sourceTree", "<group>"));
+                    child = AddGroup(folder);
                     List(Object(group), "children").Add(child);
                 }
                 group = child;
@@ -141,7 +143,7 @@ namespace UnityEditor.iOS.Xcode
         public void AddExternalProjectDependency(string path, string projectPath, PBXSourceTree sourceTree)
         {
             var projectRef = AddFile(path, projectPath, sourceTree);
-            var productGroup = AddObject("PBXGroup", ("children", new NSArray()), ("name", "Products"), ("sourceTree", "<group>"));
+            var productGroup = AddGroup("Products");
             List(Project, "projectReferences").Add(new NSDictionary { { "ProductGroup", productGroup }, { "ProjectRef", projectRef } });
         }
 
