@@ -19,7 +19,6 @@ public static class MacOSCodeSignBundleInPlace
 
         source.Copy(data.bundle + "/Contents/MacOS/" + data.executableName);
 
-        SigningError result;
         // A broken or unreadable cache only prints a warning; signing then proceeds without it.
         try
         {
@@ -31,7 +30,7 @@ public static class MacOSCodeSignBundleInPlace
             Console.WriteLine($"warning: An Exception was throw loading the code signing hash cache: {ex}");
         }
         var signer = new BundleSigner(data.bundle);
-        result = signer.Sign(SignFlags.Force | SignFlags.ForceDigest | SignFlags.DeepVerification, out _);
+        var result = signer.Sign(SignFlags.Force | SignFlags.ForceDigest | SignFlags.DeepVerification, out _);
 
         // The cache is written before the result is checked, so it is saved even when signing
         // fails.

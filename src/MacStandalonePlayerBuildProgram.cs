@@ -32,7 +32,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
     }
 
     NPath ContentsPath => PlayerBuildConfig.GenerateIdeProject ? IDEUnityProjectPath : $"{DestinationPath}/{(IsServer ? "" : "Contents")}";
-    NPath PlayerResourcesDir => $"{(NPath)ContentsPath}{(IsServer ? "/Data" : "")}/Resources";
+    NPath PlayerResourcesDir => $"{ContentsPath}{(IsServer ? "/Data" : "")}/Resources";
     NPath PlayerSourceDir => PlayerBuildConfig.PlayerPackage + "/Source/Player/MacPlayer";
 
     // The direct path to the Xcode Project.
@@ -60,9 +60,9 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
         }
     }
     NPath IDEUnityProjectPath => $"{IDEProjectRootDirectory}/{PlayerBuildConfig.ProductName}";
-    protected override NPath PlayerDataDir => $"{(NPath)ContentsPath}{(IsServer ? "" : "/Resources")}/Data";
-    protected override NPath PlayerLibDir => $"{(NPath)ContentsPath}{(IsServer ? "" : "/Frameworks")}";
-    protected override NPath PlayerPluginsDir => $"{(NPath)ContentsPath}/PlugIns";
+    protected override NPath PlayerDataDir => $"{ContentsPath}{(IsServer ? "" : "/Resources")}/Data";
+    protected override NPath PlayerLibDir => $"{ContentsPath}{(IsServer ? "" : "/Frameworks")}";
+    protected override NPath PlayerPluginsDir => $"{ContentsPath}/PlugIns";
 
     protected override NPath GeneratedCodeLibraryExtension => ".dylib";
 
@@ -244,7 +244,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
                 CopyTool.Instance().Setup($"{PlayerLibDir}/libmonobdwgc-2.0.dylib", $"{variationFolder}{(IsServer ? "" : "/Frameworks")}/libmonobdwgc-2.0.dylib"),
                 CopyTool.Instance().Setup($"{PlayerLibDir}/libmono-native.dylib", $"{variationFolder}{(IsServer ? "" : "/Frameworks")}/libmono-native.dylib"),
             });
-            files.AddRange(FilesHelper.SetupCopyOfExistingFilesInDirectory($"{(NPath)ContentsPath}/MonoBleedingEdge/etc", PlayerBuildConfig.PlayerPackage + "/MonoBleedingEdge/etc"));
+            files.AddRange(FilesHelper.SetupCopyOfExistingFilesInDirectory($"{ContentsPath}/MonoBleedingEdge/etc", PlayerBuildConfig.PlayerPackage + "/MonoBleedingEdge/etc"));
         }
 
         return files;
@@ -285,7 +285,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
             Backend.Current.AddAction(
                 "IL2CPP Symbol Stripping",
                 targetFiles: new[] {
-                    (NPath)unsignedExecutable
+                    unsignedExecutable
                 },
                 inputs: new[] { unstrippedInput },
                 executableStringOrNPath: "strip",
@@ -338,7 +338,6 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
         List<NPath> sourcesToCompile = new List<NPath>(); // only collected for the il2cpp project
         List<string> additionalIl2cppArguments = null;
 
-        PBXProject xcodeProject;
         if (PlayerBuildConfig.UseIl2Cpp)
         {
             var il2cppBuildCommands = SetupIl2CppIdeCommandLine(out additionalIl2cppArguments).ToArray();
@@ -365,10 +364,10 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
             files.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory($"{PlayerDataDir}/il2cpp_data", $"{Il2CppOutput}/data"));
         }
 
-        xcodeProject = null;
+        PBXProject xcodeProject = null;
         if (PlayerBuildConfig.UseIl2Cpp)
         {
-            xcodeProject = MacStandalonePlayerXcodeProject.GameAssemblyPBXProjectFrom($"{PlayerSourceDir}/GameAssembly.xcodeproj/project.pbxproj", PlayerBuildConfig.Architecture, MacPlayerBuildConfig.TargetOSVersion, sourcesToCompile.AsEnumerable(), additionalIl2cppArguments?.ToArray());
+            xcodeProject = MacStandalonePlayerXcodeProject.GameAssemblyPBXProjectFrom($"{PlayerSourceDir}/GameAssembly.xcodeproj/project.pbxproj", PlayerBuildConfig.Architecture, MacPlayerBuildConfig.TargetOSVersion, sourcesToCompile, additionalIl2cppArguments?.ToArray());
             NPath path = $"{GameAssemblyXcodeProjectPath}/project.pbxproj";
             Backend.Current.AddWriteTextAction(path, xcodeProject.WriteToString(), "Update GameAssembly Xcode Project");
             files.Add(path);

@@ -84,7 +84,7 @@ public static class MacStandalonePlayerXcodeProject
     /// Every source path must be project relative; an absolute path throws ArgumentException, and
     /// the partly filled project is discarded.
     /// </summary>
-    public static PBXProject GameAssemblyPBXProjectFrom(NPath template, string architecture, string targetOSVersion, System.Collections.Generic.IEnumerable<NPath> il2CppSourceFiles, string[] il2cppCommandLine)
+    public static PBXProject GameAssemblyPBXProjectFrom(NPath template, string architecture, string targetOSVersion, IEnumerable<NPath> il2CppSourceFiles, string[] il2cppCommandLine)
     {
         var project = new PBXProject();
         project.ReadFromString(template.ReadAllText());
