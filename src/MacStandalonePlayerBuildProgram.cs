@@ -315,8 +315,8 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
 
     protected override IEnumerable<NPath> SetupPostProcessingAndDeploymentOfIl2CppPrograms(IReadOnlyDictionary<ToolChain, BuiltNativeProgram> builtNativePrograms, NPath deployDirectory)
     {
-        var xcodeSdk = builtNativePrograms.First().Key;
-        var unstrippedInput = builtNativePrograms.Count > 1 ? SetupIl2CppMergeArchitectures(builtNativePrograms.Values.ToList(), Il2CppOutput, xcodeSdk) : builtNativePrograms.Values.First().Path;
+        var toolChain = builtNativePrograms.First().Key;
+        var unstrippedInput = builtNativePrograms.Count > 1 ? SetupIl2CppMergeArchitectures(builtNativePrograms.Values.ToList(), Il2CppOutput, toolChain) : builtNativePrograms.Values.First().Path;
         var destinationExecutable = $"{deployDirectory}/{GameAssemblyName}";
         return SetupIl2CppSymbolStrippingAndSigning(unstrippedInput, destinationExecutable);
     }
@@ -340,13 +340,13 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
 
         if (PlayerBuildConfig.UseIl2Cpp)
         {
-            var il2cppBuildCommands = SetupIl2CppIdeCommandLine(out additionalIl2cppArguments).ToArray();
+            var il2cppOutputFiles = SetupIl2CppIdeCommandLine(out additionalIl2cppArguments).ToArray();
 
             Func<NPath, NPath> mapPathToProject = p => $"Il2CppOutputProject/Source/il2cppOutput/{p.RelativeTo($"{Il2CppOutput}/cpp")}";
             var extensionsToCompile = new[] { "c", "cpp", "h", "m", "mm" };
 
-            sourcesToCompile.AddRange(il2cppBuildCommands.Select(p => mapPathToProject(p)));
-            files.AddRange(il2cppBuildCommands.Select(p => CopyTool.Instance().Setup($"{IDEProjectRootDirectory}/{mapPathToProject(p)}", p)));
+            sourcesToCompile.AddRange(il2cppOutputFiles.Select(p => mapPathToProject(p)));
+            files.AddRange(il2cppOutputFiles.Select(p => CopyTool.Instance().Setup($"{IDEProjectRootDirectory}/{mapPathToProject(p)}", p)));
 
             // We also need to compile all il2cpp runtime sources
             foreach (var subDir in new[] { "external", "libil2cpp", "libmono" })

@@ -122,9 +122,9 @@ public static class MacStandalonePlayerXcodeProject
     {
         string safeProductName = FilesHelper.MakeValidFileName(productName).ToString();
         XcScheme scheme = new XcScheme();
-        var projectFileContents = template.ReadAllText()
+        var schemeFileContents = template.ReadAllText()
             .Replace("MacPlayerExec", safeProductName);
-        scheme.ReadFromString(projectFileContents);
+        scheme.ReadFromString(schemeFileContents);
         string configuration = "";
         switch (runConfig)
         {
