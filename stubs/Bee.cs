@@ -78,10 +78,11 @@ namespace Bee.Core
         {
             foreach (var action in m_Actions)
             {
-                Console.WriteLine($"{action.Name} {string.Join(" ", action.Targets.Concat(action.TargetDirectories).Select(t => t.ToString()))}");
+                var outputs = action.Targets.Concat(action.TargetDirectories).ToArray();
+                Console.WriteLine($"{action.Name} {string.Join(" ", outputs.Select(t => t.ToString()))}");
                 try
                 {
-                    foreach (var target in action.Targets.Concat(action.TargetDirectories))
+                    foreach (var target in outputs)
                         Directory.CreateDirectory(target.Parent);
                     action.Run();
                     var missing = action.Targets.Where(t => !t.FileExists()).Concat(action.TargetDirectories.Where(t => !t.DirectoryExists()));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using Claunia.PropertyList;
 using NiceIO;
@@ -17,7 +18,7 @@ public class XcodeProjectTests
     {
         var text = File.ReadAllText(file);
         Assert.StartsWith("// !$*UTF8*$!\n", text);
-        return s_Objects = (NSDictionary)((NSDictionary)PropertyListParser.Parse(new FileInfo(file)))["objects"];
+        return s_Objects = (NSDictionary)((NSDictionary)PropertyListParser.Parse(Encoding.UTF8.GetBytes(text)))["objects"];
     }
 
     static NSDictionary Object(NSObject guid) => (NSDictionary)s_Objects[guid.ToString()];
